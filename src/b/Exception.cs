@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace b
+{
+    [Serializable]
+    class Exception : System.Exception
+    {
+        protected Exception(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+
+        public Exception(string message, System.Exception innerException) : base(message, innerException)
+        {
+        }
+
+        public Exception(string message) : base(message)
+        {
+        }
+    }
+}

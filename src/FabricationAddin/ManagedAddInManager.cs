@@ -294,7 +294,7 @@ namespace FabricationAddin
 
             switch (exType)
             {
-                case FabricationAddinExceptionType.Load:
+                case FabricationAddinExceptionType.Loading:
                     exceptionStateString = "Loading";
                     break;
                 case FabricationAddinExceptionType.Execute:

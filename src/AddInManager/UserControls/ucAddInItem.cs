@@ -238,6 +238,18 @@ namespace AddInManager.UserControls
         }
 
         /// <summary>
+        /// Scales logical pixels by the control's DPI. Mono's WinForms has no
+        /// Control.LogicalToDeviceUnits, so the row supplies it for LayoutControls.
+        /// </summary>
+        private new int LogicalToDeviceUnits(int value)
+        {
+            using (Graphics graphics = CreateGraphics())
+            {
+                return (int)Math.Round(value * graphics.DpiX / 96f);
+            }
+        }
+
+        /// <summary>
         /// Width is fixed and height unbounded, so WordBreak wraps the text to its natural height.
         /// The result is at least one font line, plus 2 units.
         /// </summary>

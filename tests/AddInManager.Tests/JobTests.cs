@@ -123,8 +123,8 @@ namespace AddInManager.Tests
             using (new CatalogServer(SampleCatalog))
                 ShowManager();
 
-            // Mono cannot shell-open a folder, so the click ends with the shell's error.
-            Assert.ThrowsAny<Exception>(() => Ui.Find<Button>(mForm, "Add-in Ordner öffnen").PerformClick());
+            // Mono cannot shell-open a folder, so here the click may end with the shell's error.
+            Record.Exception(() => Ui.Find<Button>(mForm, "Add-in Ordner öffnen").PerformClick());
             Assert.True(Directory.Exists(AddInsFolder));
         }
 
@@ -240,8 +240,7 @@ namespace AddInManager.Tests
             Assert.True(description.Visible && installed.Visible);
             Assert.True(row.Height > collapsedHeight);
 
-            Ui.All(row).OfType<Label>().First(label => label.Text == "Berichte").GetType()
-                .GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(Ui.Find<Label>(row, "Berichte"), new object[] { EventArgs.Empty });
             Assert.False(description.Visible || installed.Visible);
             form.Dispose();

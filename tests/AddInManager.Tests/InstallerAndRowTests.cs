@@ -130,7 +130,7 @@ namespace AddInManager.Tests
             row.InstallClicked += (sender, e) => raised += "Install";
             row.UpdateClicked += (sender, e) => raised += "Update";
 
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Field(row, "btnAction"), new object[] { EventArgs.Empty });
+            Ui.RaiseClick(Field(row, "btnAction"));
 
             Assert.Equal(expected, raised);
         }

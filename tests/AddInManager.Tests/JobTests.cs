@@ -240,8 +240,7 @@ namespace AddInManager.Tests
             Assert.True(description.Visible && installed.Visible);
             Assert.True(row.Height > collapsedHeight);
 
-            typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(Ui.Find<Label>(row, "Berichte"), new object[] { EventArgs.Empty });
+            Ui.RaiseClick(Ui.Find<Label>(row, "Berichte"));
             Assert.False(description.Visible || installed.Visible);
             form.Dispose();
         }

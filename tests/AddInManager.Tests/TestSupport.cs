@@ -135,6 +135,14 @@ namespace AddInManager.Tests
             }
         }
 
+        /// <summary>
+        /// Raises Click as a mouse click does, also on a hidden control or a label.
+        /// </summary>
+        public static void RaiseClick(Control control)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
         public static T Find<T>(Control root, string text) where T : Control
         {
             return All(root).OfType<T>().First(control => control.Text == text);

@@ -83,7 +83,14 @@ namespace FabricationAddin
             
             for (Count = 0; Count < AddinFiles.Count; Count++)
             {
-                addInFile = ExtractAddinInfo(AddinFiles[Count]);
+                try
+                {
+                    addInFile = ExtractAddinInfo(AddinFiles[Count]);
+                }
+                catch (XmlException)
+                {
+                    addInFile = null;
+                }
 
                 if (addInFile != null)
                 {
@@ -184,32 +191,37 @@ namespace FabricationAddin
             int result = 0;
 
             AppDomain.CurrentDomain.UnhandledException += Module1.AddinAppDomain_UnhandledException;
-            ex = null;
+            try
+            {
+                ex = null;
 
-            if ((Execute(which, ref ex)))
-            {
-                result = 1;
-            }
-            else
-            {
-                result = 0;
-            }
-
-            if (ex != null)
-            {
-                if ((ex.InnerException != null) & (ex.GetType() == typeof(System.Reflection.TargetInvocationException)))
+                if ((Execute(which, ref ex)))
                 {
-                    ex = ex.InnerException;
+                    result = 1;
                 }
-                
-                ThrowExceptionMessage(ex, FindAddinFile(which), FabricationAddinExceptionType.Execute);
-            }
-            else
-            {
-                Terminate(which);
-            }
+                else
+                {
+                    result = 0;
+                }
 
-            AppDomain.CurrentDomain.UnhandledException -= Module1.AddinAppDomain_UnhandledException;
+                if (ex != null)
+                {
+                    if ((ex.InnerException != null) & (ex.GetType() == typeof(System.Reflection.TargetInvocationException)))
+                    {
+                        ex = ex.InnerException;
+                    }
+                    
+                    ThrowExceptionMessage(ex, FindAddinFile(which), FabricationAddinExceptionType.Execute);
+                }
+                else
+                {
+                    Terminate(which);
+                }
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.UnhandledException -= Module1.AddinAppDomain_UnhandledException;
+            }
             return result;
         }
 
@@ -244,6 +256,12 @@ namespace FabricationAddin
         public static void Terminate(int which)
         {
             AddIn file = null;
+
+            if (which >= mAddinFiles.Count || which < 0)
+            {
+                return;
+            }
+
             file = mAddinFiles[which];
 
             file.AddinApplication.Terminate();
@@ -312,6 +330,7 @@ namespace FabricationAddin
 
             topForm.TopMost = true;
             MessageBox.Show(topForm, "Addin: " + addin.Name + "\nPath: " + addin.AssemblyFile + "\nVendor: " + addin.VendorDescription + "\nClassName: " + addin.FullClassName + "\nException Type:" + ex.GetType().Name + "\nDetails: " + ex.Message, "Addin " + exceptionStateString + " Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            topForm.Dispose();
         }
 
         static bool RunAddinHealthCheck(AddIn addin, ref Exception returnException)
@@ -378,7 +397,6 @@ namespace FabricationAddin
 
         static AddIn ExtractAddinInfo(string addinFilePath)
         {
-            XmlReader xmlReader = null;
             AddIn addin = null;
             bool isExternalAddin = false;
             string name = null;
@@ -402,7 +420,7 @@ namespace FabricationAddin
             mxrSettings.IgnoreWhitespace = true;
             mxrSettings.IgnoreComments = true;
 
-            xmlReader = XmlReader.Create(addinFilePath);
+            using XmlReader xmlReader = XmlReader.Create(addinFilePath, mxrSettings);
 
             while (xmlReader.Read() == true)
             {
@@ -421,7 +439,7 @@ namespace FabricationAddin
 
                         if (compareResultsName == 0)
                         {
-                            name = xmlReader.ReadElementContentAsString();
+                            name = xmlReader.ReadString();
                             break;
                         }
 
@@ -429,7 +447,7 @@ namespace FabricationAddin
 
                         if (compareResultsAssembly == 0)
                         {
-                            assembly = xmlReader.ReadElementContentAsString();
+                            assembly = xmlReader.ReadString();
                             assemblyIsSet = true;
                             break;
                         }
@@ -438,7 +456,7 @@ namespace FabricationAddin
 
                         if (compareResultsFullClass == 0)
                         {
-                            fullClassName = xmlReader.ReadElementContentAsString();
+                            fullClassName = xmlReader.ReadString();
                             fullClassImplementsExtApplication = true;
                             break;
                         }
@@ -447,7 +465,7 @@ namespace FabricationAddin
 
                         if (compareResultsAddIn == 0)
                         {
-                            addinId = xmlReader.ReadElementContentAsString();
+                            addinId = xmlReader.ReadString();
                             break;
                         }
 
@@ -455,7 +473,7 @@ namespace FabricationAddin
 
                         if (compareResultsVendorId == 0)
                         {
-                            vendorId = xmlReader.ReadElementContentAsString();
+                            vendorId = xmlReader.ReadString();
                             break;
                         }
 
@@ -463,7 +481,7 @@ namespace FabricationAddin
 
                         if (compareResultsVendorDesc == 0)
                         {
-                            vendorDescription = xmlReader.ReadElementContentAsString();
+                            vendorDescription = xmlReader.ReadString();
                             break;
                         }
 

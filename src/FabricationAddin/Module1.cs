@@ -17,6 +17,7 @@ namespace FabricationAddin
 
             topForm.TopMost = true;
             MessageBox.Show(topForm, details, "Addin Unhandled Exception", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            topForm.Dispose();
         }
     }
 }

@@ -31,6 +31,7 @@ namespace FabricationAddin.Tests
             Manifest("Internal", typeof(GoodAddin).FullName, "id-internal", type: "InternalApplication");
             Manifest("Missing", typeof(GoodAddin).FullName, "id-missing", "Missing.dll");
             Manifest("Plain", typeof(PlainClass).FullName, "id-plain");
+            File.WriteAllText(Path.Combine(UserFolder, "Broken.addin"), "<AddIn Type=\"ExternalApplication\"><Name>Broken");
 
             var loadExceptions = Load(out bool loaded);
 

@@ -73,6 +73,7 @@ namespace FabricationAddin.Tests
             Assert.False(ManagedAddInManager.Execute(1, ref ex));
             Assert.False(ManagedAddInManager.Execute(-1, ref ex));
             Assert.Null(ex);
+            Assert.Equal(0, ManagedAddInManager.Execute(1));
 
             Assert.False(ManagedAddInManager.Execute(0, ref ex));
             Assert.IsType<InvalidOperationException>(Assert.IsType<TargetInvocationException>(ex).InnerException);

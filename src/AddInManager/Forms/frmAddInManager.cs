@@ -110,6 +110,11 @@ namespace AddInManager.Forms
 
             // Suspending layout avoids a relayout of the flow panel for every row added.
             pnlList.SuspendLayout();
+            // Disposing releases the old rows' handles; it also takes each row out of the list.
+            for (int i = pnlList.Controls.Count - 1; i >= 0; i--)
+            {
+                pnlList.Controls[i].Dispose();
+            }
             pnlList.Controls.Clear();
             foreach (var item in items)
             {

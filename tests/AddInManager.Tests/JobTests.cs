@@ -17,7 +17,7 @@ using Xunit;
 namespace AddInManager.Tests
 {
     /// <summary>
-    /// One test for each job of the add-in manager (M1–M9), through the forms as the host shows them.
+    /// One test for each job of the add-in manager, through the forms as the host shows them.
     /// </summary>
     public class JobTests : SandboxTest
     {
@@ -58,7 +58,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M1_ShowMdiMainAddsGroupAndButtonToTheHostRibbon()
+        public void ShowMdiMainAddsGroupAndButtonToTheHostRibbon()
         {
             var main = new frmMDIBaseSimple();
             var addIn = new AddinMain();
@@ -78,7 +78,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M2_ShownLoadsTheCatalogAndListsOneRowPerProduct()
+        public void ShownLoadsTheCatalogAndListsOneRowPerProduct()
         {
             PutLocalFile("AddInLocal.dll");
             using (new CatalogServer(SampleCatalog))
@@ -92,7 +92,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M2_UnreachableCatalogShowsTheErrorAndTheHint()
+        public void UnreachableCatalogShowsTheErrorAndTheHint()
         {
             using (var dialogs = new DialogAnswerer(form => DialogResult.OK))
             {
@@ -105,7 +105,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M3_RefreshReloadsTheCatalog()
+        public void RefreshReloadsTheCatalog()
         {
             using (var server = new CatalogServer(SampleCatalog))
             {
@@ -118,7 +118,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M4_OpenFolderCreatesTheAddInsFolder()
+        public void OpenFolderCreatesTheAddInsFolder()
         {
             using (new CatalogServer(SampleCatalog))
                 ShowManager();
@@ -129,7 +129,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M5_UnlockWarnsForEmptyAndUnknownCodesAndStoresAPrivateId()
+        public void UnlockWarnsForEmptyAndUnknownCodesAndStoresAPrivateId()
         {
             using (new CatalogServer(SampleCatalog))
             using (var dialogs = new DialogAnswerer(form => DialogResult.OK))
@@ -171,7 +171,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M6_InstallDownloadsStagesWritesTheBatchAndAsksForTheRestart()
+        public void InstallDownloadsStagesWritesTheBatchAndAsksForTheRestart()
         {
             using (var server = new CatalogServer(SampleCatalog))
             {
@@ -186,7 +186,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M7_UpdateDeletesTheOldVersionsFilesThatTheNewPackageLacks()
+        public void UpdateDeletesTheOldVersionsFilesThatTheNewPackageLacks()
         {
             PutLocalFile("AddInReports.dll");
             AddInInstallStore.Upsert(ReportsId, "AddInReports.dll", "01.01.2026", new[] { "AddInReports.dll", "alt.txt", "geteilt.txt" });
@@ -205,7 +205,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M8_UninstallAsksThenDeletesTheRecordedFilesAndEmptiedFolders()
+        public void UninstallAsksThenDeletesTheRecordedFilesAndEmptiedFolders()
         {
             PutLocalFile("AddInReports.dll");
             AddInInstallStore.Upsert(ReportsId, "AddInReports.dll", "01.12.2026", new[] { "AddInReports.dll", "Vorlagen/Bericht.txt", "geteilt.txt" });
@@ -225,7 +225,7 @@ namespace AddInManager.Tests
         }
 
         [Fact]
-        public void M9_ArrowAndTitleToggleDescriptionAndInstallDate()
+        public void ArrowAndTitleToggleDescriptionAndInstallDate()
         {
             var row = new ucAddInItem { Width = 900 };
             row.Bind(new AddInListItem { Titel = "Berichte", Description = "Beschreibung", Status = AddInStatus.Current, FileExists = true, InstalledDate = new DateTime(2026, 12, 3) });

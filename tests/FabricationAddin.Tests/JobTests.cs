@@ -13,19 +13,19 @@ using Xunit;
 namespace FabricationAddin.Tests
 {
     /// <summary>
-    /// One test for each job of the Fabrication loader (F1–F6), called as the host calls it.
+    /// One test for each job of the Fabrication loader, called as the host calls it.
     /// </summary>
     public class JobTests : LoaderTest
     {
         [Fact]
-        public void F1_ExistsTellsWhetherAddinManagerDllIsInTheFolder()
+        public void ExistsTellsWhetherAddinManagerDllIsInTheFolder()
         {
             Assert.True(ManagedAddInManager.Exists(Path.GetDirectoryName(typeof(ManagedAddInManager).Assembly.Location) + Path.DirectorySeparatorChar));
             Assert.False(ManagedAddInManager.Exists(UserFolder + Path.DirectorySeparatorChar));
         }
 
         [Fact]
-        public void F2_LoadKeepsHealthyAddinsSkipsInternalOnesAndReturnsTheOthersExceptions()
+        public void LoadKeepsHealthyAddinsSkipsInternalOnesAndReturnsTheOthersExceptions()
         {
             Manifest("Good", typeof(GoodAddin).FullName, "id-good");
             Manifest("Internal", typeof(GoodAddin).FullName, "id-internal", type: "InternalApplication");
@@ -41,7 +41,7 @@ namespace FabricationAddin.Tests
         }
 
         [Fact]
-        public void F3_ListsTheLoadedAddins()
+        public void ListsTheLoadedAddins()
         {
             Manifest("Good", typeof(GoodAddin).FullName, "id-good");
             Load(out _);
@@ -56,7 +56,7 @@ namespace FabricationAddin.Tests
         }
 
         [Fact]
-        public void F4_ExecuteAddInRunsExecuteOnAnStaThreadThenTerminate()
+        public void ExecuteAddInRunsExecuteOnAnStaThreadThenTerminate()
         {
             Manifest("Good", typeof(GoodAddin).FullName, "id-good");
             Load(out _);
@@ -67,7 +67,7 @@ namespace FabricationAddin.Tests
         }
 
         [Fact]
-        public void F4_AThrowingAddinGetsTheExecuteErrorMessage()
+        public void AThrowingAddinGetsTheExecuteErrorMessage()
         {
             Manifest("Throwing", typeof(ThrowingAddin).FullName, "id-throwing");
             Load(out _);
@@ -86,7 +86,7 @@ namespace FabricationAddin.Tests
         }
 
         [Fact]
-        public void F5_RemoveAddinAndUnloadAllAddins()
+        public void RemoveAddinAndUnloadAllAddins()
         {
             Manifest("Good", typeof(GoodAddin).FullName, "id-good");
             Load(out _);
@@ -99,7 +99,7 @@ namespace FabricationAddin.Tests
         }
 
         [Fact]
-        public void F6_ResolverLoadsFabricationCoreAssembliesFromItsFolderUntilUnInitialise()
+        public void ResolverLoadsFabricationCoreAssembliesFromItsFolderUntilUnInitialise()
         {
             foreach (string name in new[] { "FabricationCoreDB", "FabricationCoreUI" })
             {

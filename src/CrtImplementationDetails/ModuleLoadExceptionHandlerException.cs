@@ -2,7 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using System.Security;
 
-namespace b
+namespace CrtImplementationDetails
 {
     [Serializable]
     class ModuleLoadExceptionHandlerException : ModuleLoadException

@@ -190,7 +190,7 @@ namespace FabricationAddin
             Exception ex = null;
             int result = 0;
 
-            AppDomain.CurrentDomain.UnhandledException += Module1.AddinAppDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += AddinExceptionHandler.AddinAppDomain_UnhandledException;
             try
             {
                 ex = null;
@@ -220,7 +220,7 @@ namespace FabricationAddin
             }
             finally
             {
-                AppDomain.CurrentDomain.UnhandledException -= Module1.AddinAppDomain_UnhandledException;
+                AppDomain.CurrentDomain.UnhandledException -= AddinExceptionHandler.AddinAppDomain_UnhandledException;
             }
             return result;
         }

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace FabricationAddin
 {
-    public static class Module1
+    public static class AddinExceptionHandler
     {
         public static void AddinAppDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {

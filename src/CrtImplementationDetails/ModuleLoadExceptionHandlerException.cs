@@ -14,9 +14,7 @@ namespace CrtImplementationDetails
 
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
-            const string s1 = "NestedException";
-            this.NestedException = (System.Exception)info.GetValue(s1, typeof(System.Exception));
-            GC.KeepAlive(this);
+            this.NestedException = (System.Exception)info.GetValue("NestedException", typeof(System.Exception));
         }
 
         public ModuleLoadExceptionHandlerException(string message, System.Exception innerException, System.Exception nestedException) : base(message, innerException)
@@ -38,45 +36,40 @@ namespace CrtImplementationDetails
 
         public override string ToString()
         {
-            string text1, text2;
+            string nestedText, innerText;
 
             if (InnerException != null)
             {
-                text2 = InnerException.ToString();
+                innerText = InnerException.ToString();
             }
             else
             {
-                text2 = string.Empty;
+                innerText = string.Empty;
             }
 
             if (NestedException != null)
             {
-                text1 = NestedException.ToString();
+                nestedText = NestedException.ToString();
             }
             else
             {
-                text1 = string.Empty;
+                nestedText = string.Empty;
             }
 
-            string str = string.Format(formatString, new object[4]
+            return string.Format(formatString, new object[4]
             {
                 GetType(),
                 Message != null? Message : string.Empty,
-                text2 != null? text2: string.Empty,
-                text1 != null?text1: string.Empty
+                innerText != null? innerText: string.Empty,
+                nestedText != null?nestedText: string.Empty
             });
-            GC.KeepAlive(this);
-            return str;
         }
 
         [SecurityCritical]
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            const string s1 = "NestedException";
-            System.Exception val2 = NestedException;
-            info.AddValue(s1, (object)val2, typeof(System.Exception));
-            GC.KeepAlive(this);
+            info.AddValue("NestedException", NestedException, typeof(System.Exception));
         }
     }
 }

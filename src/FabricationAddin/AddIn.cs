@@ -22,8 +22,7 @@ namespace FabricationAddin
         {
             get
             {
-                string name = this.mName;
-                return name;
+                return this.mName;
             }
             set
             {
@@ -35,8 +34,7 @@ namespace FabricationAddin
         {
             get
             {
-                string assembly = this.mAssemblyFile;
-                return assembly;
+                return this.mAssemblyFile;
             }
             set
             {
@@ -48,8 +46,7 @@ namespace FabricationAddin
         {
             get
             {
-                string classname = this.mFullClassName;
-                return classname;
+                return this.mFullClassName;
             }
             set
             {
@@ -61,8 +58,7 @@ namespace FabricationAddin
         {
             get
             {
-                string id = this.mAddInId;
-                return id;
+                return this.mAddInId;
             }
             set
             {
@@ -74,8 +70,7 @@ namespace FabricationAddin
         {
             get
             {
-                string id = this.mVendorId;
-                return id;
+                return this.mVendorId;
             }
             set
             {
@@ -87,8 +82,7 @@ namespace FabricationAddin
         {
             get
             {
-                string description = this.mVendorDescription;
-                return description;
+                return this.mVendorDescription;
             } 
             set
             {
@@ -100,8 +94,7 @@ namespace FabricationAddin
         {
             get
             {
-                AppDomain appdomain = this.mAppDomain;
-                return appdomain;
+                return this.mAppDomain;
             }
             set
             {
@@ -113,8 +106,7 @@ namespace FabricationAddin
         {
             get
             {
-                AddinApplication addinapplication = this.mAddinApplication;
-                return addinapplication;
+                return this.mAddinApplication;
             }
             set
             {

@@ -27,7 +27,6 @@ namespace FabricationAddin
         public bool InspectAssembly(ref Exception returnException)
         {
             bool result = false;
-            Exception exception1 = null;
             Type typeOfClass = null;
 
             if (!String.IsNullOrEmpty(this.mAssemblyPath))
@@ -54,22 +53,18 @@ namespace FabricationAddin
                     }
                     catch (Exception ex)
                     {
-                        exception1 = ex;
-                        returnException = exception1;
+                        returnException = ex;
                     }
                 }
             }
 
-            GC.KeepAlive(this);
             return result;
         }
 
         public bool Execute(ref Exception returnException)
         {
             bool result = false;
-            Exception exception1 = null;
-            TargetInvocationException exception2 = null;
-            
+
             try
             {
                 this.mInfoExecute.Invoke(this.mObj, null);
@@ -77,16 +72,13 @@ namespace FabricationAddin
             }
             catch (TargetInvocationException ex1)
             {
-                exception2 = ex1;
-                returnException = exception2;
+                returnException = ex1;
             }
             catch (Exception ex)
             {
-                exception1 = ex;
-                returnException = exception1;
+                returnException = ex;
             }
 
-            GC.KeepAlive(this);
             return result;
         }
 
@@ -99,25 +91,19 @@ namespace FabricationAddin
                 result = true;
             }
 
-            GC.KeepAlive(this);
             return result;
         }
 
         public override object InitializeLifetimeService()
         {
-            object result = null;
-            // returning null designates an infinite non-expiring lease. 
-            // Designate an infinite non-expiring lease by returning a lease initialized to null.
-            // Designate a Lease with a infinite time out for a particular remote object(one with an instance that remains available for the duration of a context, or an instance that stays alive indefinitely) by returning a Lease initialized to null.
-
-            return result;
+            // returning null designates an infinite non-expiring lease.
+            return null;
         }
 
         public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
 
          protected virtual void Dispose(bool disposing)

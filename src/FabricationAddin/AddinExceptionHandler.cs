@@ -9,9 +9,7 @@ namespace FabricationAddin
         {
             Exception ex = e.ExceptionObject as Exception;
             Form topForm = null;
-            string details = null;
-
-            details = ex != null ? "Exception Type:" + ex.GetType().Name + "\nDetails: " + ex.Message : Convert.ToString(e.ExceptionObject);
+            string details = ex != null ? "Exception Type:" + ex.GetType().Name + "\nDetails: " + ex.Message : Convert.ToString(e.ExceptionObject);
 
             topForm = new Form();
 

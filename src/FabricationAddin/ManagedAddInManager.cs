@@ -22,70 +22,61 @@ namespace FabricationAddin
 
             }
 
-            bool result = returnvalue;
-            return result;
+            return returnvalue;
         }
 
         public static bool Load(ref Dictionary<AddIn, Exception> loadExceptions)
         {
-            bool result = false;
             string extension = null;
-            string version = "2027\0";
-            string versionTrimmed = version.Replace("\0", string.Empty);
-            string versionFolder = Path.Combine("Autodesk", "Fabrication", "Addins", versionTrimmed);
+            string version = "2027";
+            string versionFolder = Path.Combine("Autodesk", "Fabrication", "Addins", version);
             string userLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), versionFolder);
             string allUsersLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), versionFolder);
-            string versionExtension = null;
-            FileInfo extractedFiles = null;
             FileInfo[] Files = null;
-            FileInfo file = null;
             int idx1 = 0;
-            List<String> AddinFiles = null;
-            DirectoryInfo di = null;
-            DirectoryInfo Updates = null;
+            List<String> manifestPaths = null;
+            DirectoryInfo allUsersFolder = null;
+            DirectoryInfo userFolder = null;
             AddIn addInFile = null;
             int Count = 0;
             Exception ex = null;
 
             mAddinsLoaded = false;
 
-            versionExtension = "*.addin";
-            extension = versionExtension;
+            extension = "*.addin";
 
             mAddinFiles = new List<AddIn>();
-            AddinFiles = new List<string>();
+            manifestPaths = new List<string>();
 
-            Updates = new DirectoryInfo(userLocation);
+            userFolder = new DirectoryInfo(userLocation);
 
-            if (Updates.Exists)
+            if (userFolder.Exists)
             {
-                Files = Updates.GetFiles(extension);
+                Files = userFolder.GetFiles(extension);
 
                 for (idx1 = 0; idx1 <= (Files.Length - 1); idx1++)
                 {
-                    extractedFiles = Files[idx1];
-                    AddinFiles.Add(extractedFiles.FullName);
+                    manifestPaths.Add(Files[idx1].FullName);
                 }
             }
 
-            di = new DirectoryInfo(allUsersLocation);
+            allUsersFolder = new DirectoryInfo(allUsersLocation);
 
-            if (di.Exists)
+            if (allUsersFolder.Exists)
             {
-                Files = di.GetFiles(extension);
+                Files = allUsersFolder.GetFiles(extension);
 
                 for (idx1 = 0; idx1 <= (Files.Length - 1); idx1++)
                 {
-                    file = Files[idx1];
-                    AddinFiles.Add(file.FullName);
+                    manifestPaths.Add(Files[idx1].FullName);
                 }
             }
             
-            for (Count = 0; Count < AddinFiles.Count; Count++)
+            for (Count = 0; Count < manifestPaths.Count; Count++)
             {
                 try
                 {
-                    addInFile = ExtractAddinInfo(AddinFiles[Count]);
+                    addInFile = ExtractAddinInfo(manifestPaths[Count]);
                 }
                 catch (XmlException)
                 {
@@ -120,50 +111,41 @@ namespace FabricationAddin
                 mAddinsLoaded = false;
             }
 
-            result = mAddinsLoaded;
-            return result;
+            return mAddinsLoaded;
         }
 
         public static List<String> Enumerate()
         {
             List<String> result = null;
-            AddIn file;
 
-            result = null;
             if (mAddinFiles.Count > 0)
             {
                 result = new List<string>();
 
-                foreach (AddIn file_loopVariable in mAddinFiles)
+                foreach (AddIn file in mAddinFiles)
                 {
-                    file = file_loopVariable;
                     result.Add(file.Name);
                 }
             }
             
-            List<String> result1 = result;
-            return result1;
+            return result;
         }
 
         public static List<String> EnumerateAssembly()
         {
             List<String> result = null;
-            AddIn file;
 
-            result = null;
             if (mAddinFiles.Count > 0)
             {
                 result = new List<string>();
 
-                foreach (AddIn file_loopVariable in mAddinFiles)
+                foreach (AddIn file in mAddinFiles)
                 {
-                    file = file_loopVariable;
                     result.Add(file.AssemblyFile);
                 }
             }
 
-            List<String> result1 = result;
-            return result1;
+            return result;
         }
 
         public static bool Execute(int which, ref Exception returnException)
@@ -181,8 +163,7 @@ namespace FabricationAddin
                 result = file.AddinApplication.Execute(ref returnException);
             }
 
-            bool result1 = result;
-            return result1;
+            return result;
         }
 
         public static int Execute(int which)
@@ -193,8 +174,6 @@ namespace FabricationAddin
             AppDomain.CurrentDomain.UnhandledException += AddinExceptionHandler.AddinAppDomain_UnhandledException;
             try
             {
-                ex = null;
-
                 if ((Execute(which, ref ex)))
                 {
                     result = 1;
@@ -236,13 +215,11 @@ namespace FabricationAddin
         public static void UnloadAllAddins()
         {
             AddinApplication addinapp;
-            AddIn file;
 
             if (mAddinFiles != null)
             {
-                foreach (AddIn file_loopVariable in mAddinFiles)
+                foreach (AddIn file in mAddinFiles)
                 {
-                    file = file_loopVariable;
                     addinapp = file.AddinApplication;
 
                     if (addinapp != null)
@@ -282,8 +259,7 @@ namespace FabricationAddin
                 }
             }
 
-            int result1 = result;
-            return result1;
+            return result;
         }
 
         public static AddIn FindAddinFile(int which)
@@ -299,16 +275,13 @@ namespace FabricationAddin
                 result = mAddinFiles[which];
             }
             
-            AddIn result1 = result;
-            return result1;
+            return result;
         }
 
         static void ThrowExceptionMessage(Exception ex, AddIn addin, FabricationAddinExceptionType exType)
         {
             string exceptionStateString = null;
             Form topForm = null;
-
-            exceptionStateString = null;
 
             switch (exType)
             {
@@ -336,7 +309,6 @@ namespace FabricationAddin
         static bool RunAddinHealthCheck(AddIn addin, ref Exception returnException)
         {
             bool result = false;
-            Exception ex = null;
 
             try
             {
@@ -345,27 +317,22 @@ namespace FabricationAddin
                     result = true;
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ex = exception1;
                 returnException = ex;
             }
 
-            bool result1 = result;
-            return result1;
+            return result;
         }
 
         static bool CheckAddinId(AddIn addin, ref Exception returnException)
         {
             bool result = false;
-            AddIn file;
 
             result = true;
 
-            foreach (AddIn file_loopVariable in mAddinFiles)
+            foreach (AddIn file in mAddinFiles)
             {
-                file = file_loopVariable;
-
                 if (file.AddinId == addin.AddinId)
                 {
                     result = false;
@@ -374,8 +341,7 @@ namespace FabricationAddin
                 }
             }
 
-            bool result1 = result;
-            return result1;
+            return result;
         }
 
         static bool CheckAddinAssemblyExists(AddIn addin, ref Exception returnException)
@@ -391,23 +357,22 @@ namespace FabricationAddin
                 returnException = new FileNotFoundException("Addin assembly file not found");
             }
 
-            bool result1 = result;
-            return result1;
+            return result;
         }
 
         static AddIn ExtractAddinInfo(string addinFilePath)
         {
             AddIn addin = null;
-            bool isExternalAddin = false;
+            bool isInternalApplication = false;
             string name = null;
             string assembly = null;
             string fullClassName = null;
             string addinId = null;
             string vendorId = null;
             string vendorDescription = null;
-            XmlReaderSettings mxrSettings = null;
+            XmlReaderSettings readerSettings = null;
             bool assemblyIsSet = false;
-            bool fullClassImplementsExtApplication = false;
+            bool fullClassNameIsSet = false;
             
             name = string.Empty;
             assembly = string.Empty;
@@ -416,11 +381,11 @@ namespace FabricationAddin
             vendorId = string.Empty;
             vendorDescription = string.Empty;
 
-            mxrSettings = new XmlReaderSettings();
-            mxrSettings.IgnoreWhitespace = true;
-            mxrSettings.IgnoreComments = true;
+            readerSettings = new XmlReaderSettings();
+            readerSettings.IgnoreWhitespace = true;
+            readerSettings.IgnoreComments = true;
 
-            using XmlReader xmlReader = XmlReader.Create(addinFilePath, mxrSettings);
+            using XmlReader xmlReader = XmlReader.Create(addinFilePath, readerSettings);
 
             while (xmlReader.Read() == true)
             {
@@ -430,56 +395,44 @@ namespace FabricationAddin
 
                         if (string.Compare(xmlReader.GetAttribute("Type"), "InternalApplication", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            isExternalAddin = true;
+                            isInternalApplication = true;
                             break;
                         }
                         
 
-                        var compareResultsName = string.Compare(xmlReader.Name, "Name", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsName == 0)
+                        if (string.Compare(xmlReader.Name, "Name", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             name = xmlReader.ReadString();
                             break;
                         }
 
-                        var compareResultsAssembly = string.Compare(xmlReader.Name, "Assembly", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsAssembly == 0)
+                        if (string.Compare(xmlReader.Name, "Assembly", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             assembly = xmlReader.ReadString();
                             assemblyIsSet = true;
                             break;
                         }
 
-                        var compareResultsFullClass = string.Compare(xmlReader.Name, "FullClassName", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsFullClass == 0)
+                        if (string.Compare(xmlReader.Name, "FullClassName", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             fullClassName = xmlReader.ReadString();
-                            fullClassImplementsExtApplication = true;
+                            fullClassNameIsSet = true;
                             break;
                         }
 
-                        var compareResultsAddIn = string.Compare(xmlReader.Name, "AddInId", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsAddIn == 0)
+                        if (string.Compare(xmlReader.Name, "AddInId", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             addinId = xmlReader.ReadString();
                             break;
                         }
 
-                        var compareResultsVendorId = string.Compare(xmlReader.Name, "VendorId", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsVendorId == 0)
+                        if (string.Compare(xmlReader.Name, "VendorId", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             vendorId = xmlReader.ReadString();
                             break;
                         }
 
-                        var compareResultsVendorDesc = string.Compare(xmlReader.Name, "VendorDescription", System.StringComparison.OrdinalIgnoreCase);
-
-                        if (compareResultsVendorDesc == 0)
+                        if (string.Compare(xmlReader.Name, "VendorDescription", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             vendorDescription = xmlReader.ReadString();
                             break;
@@ -491,12 +444,12 @@ namespace FabricationAddin
                         break;
                 }
 
-                if (isExternalAddin == true)
+                if (isInternalApplication == true)
                     break;
 
             }
 
-            if (assemblyIsSet && fullClassImplementsExtApplication && !isExternalAddin)
+            if (assemblyIsSet && fullClassNameIsSet && !isInternalApplication)
             {
                 addin = new AddIn();
                 addin.Name = name;
@@ -518,32 +471,22 @@ namespace FabricationAddin
                 addin.VendorDescription = vendorDescription;
             }
 
-            AddIn result = addin;
-            return result;
+            return addin;
         }
 
         static bool CheckAddinAssemblyStructure(AddIn addin, ref Exception returnException)
         {
             bool result = false;
-            AppDomain domain = null;
+            AppDomain domain = AppDomain.CurrentDomain;
             AddinApplication application = null;
-            Exception ex = null;
-            Type t = null;
-            object[] os = null;
+            object[] constructorArgs = null;
 
-            os = null;
-            application = null;
-            ex = null;
-            result = false;
-            domain = null;
-            domain = AppDomain.CurrentDomain;
             try
             {
-                t = typeof(AddinApplication);
-                os = new object[2];
-                os[0] = addin.AssemblyFile;
-                os[1] = addin.FullClassName;
-                application = ((AddinApplication)domain.CreateInstanceAndUnwrap("AddinManager", t.FullName, true, System.Reflection.BindingFlags.Default, null, os, null, null));
+                constructorArgs = new object[2];
+                constructorArgs[0] = addin.AssemblyFile;
+                constructorArgs[1] = addin.FullClassName;
+                application = (AddinApplication)domain.CreateInstanceAndUnwrap("AddinManager", typeof(AddinApplication).FullName, true, System.Reflection.BindingFlags.Default, null, constructorArgs, null, null);
 
                 if (application != null && application.InspectAssembly(ref returnException))
                 {
@@ -552,20 +495,17 @@ namespace FabricationAddin
                     result = true;
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ex = exception1;
                 returnException = ex;
             }
 
-            bool result1 = result;
-            return result1;
+            return result;
         }
 
         public static bool AddinsLoaded()
         {
-            bool result = mAddinsLoaded;
-            return result;
+            return mAddinsLoaded;
         }
 
         public static void RemoveAddin(int which)
@@ -597,8 +537,7 @@ namespace FabricationAddin
                 result = 0;
             }
 
-            int result1 = result;
-            return result1;
+            return result;
         }
     }
 }

@@ -23,8 +23,7 @@ namespace FabricationAddin
                 mInstance = new ManagedAddInThreadHelper();
             }
 
-            ManagedAddInThreadHelper instance = mInstance;
-            return instance;
+            return mInstance;
         }
 
         public unsafe void SetAppInterface( AddInThreadHelperAppInterface* iface)
@@ -35,17 +34,12 @@ namespace FabricationAddin
         public void ExecuteAddIn(int which)
         {
             Thread t1 = null;
-            ThreadStart ts = null;
 
-            t1 = null;
             this.mWhich = which;
-            ts = new ThreadStart(DoExecute);
-            t1 = new Thread(ts);
+            t1 = new Thread(new ThreadStart(DoExecute));
             t1.ApartmentState = ApartmentState.STA;
             t1.Start();
             t1.Join();
-
-            GC.KeepAlive(this);
         }
     }
 }

@@ -38,8 +38,7 @@ namespace FabricationCore
             catch (Exception)
             {}
 
-            bool retVal = m_init;
-            return retVal;
+            return m_init;
         }
 
         public static void UnInitialise()
@@ -53,8 +52,7 @@ namespace FabricationCore
 
         public static bool IsInitialised()
         {
-            bool retVal = m_init;
-            return retVal;
+            return m_init;
         }
 
         public static Assembly ResolveEventHandler(object sender, ResolveEventArgs args)
@@ -74,7 +72,6 @@ namespace FabricationCore
                 }
             }
 
-            filepath = null;
             if (assemblyFound)
             {
                 filepath = Path.Combine(m_executablePath, name + ".dll");

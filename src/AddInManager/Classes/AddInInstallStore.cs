@@ -164,8 +164,7 @@ namespace AddInManager.Classes
 
         public static InstalledAddInRecord Find(IEnumerable<InstalledAddInRecord> records, string id, string addInName)
         {
-            InstalledAddInRecord existing = records.FirstOrDefault(record => Matches(record, id, addInName));
-            return existing;
+            return records.FirstOrDefault(record => Matches(record, id, addInName));
         }
 
         /// <summary>
